@@ -15,17 +15,18 @@ namespace NorraDex.Tests
     {
         public const string Key = "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\AlmeZo\\ELREDOR";
 
+        static readonly string Base = Path.Combine(Path.GetTempPath(), "norradex-tests-" + Guid.NewGuid());
+
         static Run()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
-                Path.Combine(Path.GetTempPath(), "norradex-tests-registry-" + Guid.NewGuid()));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Base, "registry"));
         }
 
         /// <summary>Empties the registry and makes a new folder ROOT/PCCSRV the current directory.</summary>
         public static string Fresh()
         {
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
-            string root = Path.Combine(Path.GetTempPath(), "norradex-test-" + Guid.NewGuid());
+            string root = Path.Combine(Base, Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(root, "PCCSRV"));
             Directory.SetCurrentDirectory(Path.Combine(root, "PCCSRV"));
             return root;
