@@ -154,9 +154,9 @@ namespace NorraDex.Tests
         public void RestoreWaitsForTheStorageSyncAndFailsWithoutABackup()
         {
             Registry("StorageSync", 2);
-            new Timer(_ => Registry("StorageSync", 0), null, 1000, Timeout.Infinite);
-
-            string output = Run.Main("-r");
+            string output;
+            using (new Timer(_ => Registry("StorageSync", 0), null, 1000, Timeout.Infinite))
+                output = Run.Main("-r");
 
             Assert.Contains("The ActiveUpdate is busy, waiting for sync done...\n", output);
             Assert.EndsWith("Error: Fail to restore\n", output);
