@@ -13,7 +13,7 @@ namespace NorraDex
         /// after the call.
         /// </summary>
         [DllImport("kernel32", EntryPoint = "WritePrivateProfileString", SetLastError = true)]
-        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
         [DllImport("kernel32", EntryPoint = "GetPrivateProfileString", SetLastError = true)]
         private static extern int GetPrivateProfileString(string section, string key, string def, System.Text.StringBuilder retVal, int size, string filePath);
 
@@ -33,11 +33,11 @@ namespace NorraDex
         /// <param name="Key">鍵名</param>
         public void IniWriteValue(string Section, string Key, string Value)
         {
-            WritePrivateProfileString(Section, Key, Value, this.path);
+            int ret = WritePrivateProfileString(Section, Key, Value, this.path);
             
             // Throw on any errors
             int errorcode = Marshal.GetLastWin32Error();
-            if(0 != errorcode)
+            if(0 == ret)
             {
                 throw new System.Exception(string.Format("Can't write ini: ret = {0}, Section = {1}, Key = {2}, Value = {3}", errorcode, Section, Key, Value));
             }

@@ -79,12 +79,12 @@ namespace NorraDex
 
             _Section = string.Format("Info_{0}_{3:#00000}_{1}_{2}", inAUID, inLanguage, inPlatform, ver * 10000);
             string section = _Section;
-            Version = ini.IniReadValue(section, "Version", string.Format("{0:#0.0}", ver));
+            Version = ini.IniReadValue(section, "Version", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
             Build = ini.IniReadValue(section, "Build", "");
             Path = ini.IniReadValue(section, "Path", "");
-            Max = ini.IniReadValue(section, "Max", string.Format("{0:#0.0}", max));
+            Max = ini.IniReadValue(section, "Max", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", max));
             // Min defaults to the base version rather than the max.
-            Min = ini.IniReadValue(section, "Min", string.Format("{0:#0.0}", ver));
+            Min = ini.IniReadValue(section, "Min", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
         }
 
         /// <summary>

@@ -2,8 +2,10 @@
  * Stand-in for the two INI functions of Windows' kernel32 that src/IniFile.cs calls,
  * GetPrivateProfileString and WritePrivateProfileString, so that NorraDex runs under Mono.
  * The build compiles it into libkernel32.so beside NorraDex.exe. The last error is errno,
- * which Mono hands to Marshal.GetLastWin32Error: 0 on success, 2 (ERROR_FILE_NOT_FOUND)
- * when the file, section or key is missing.
+ * which Mono hands to Marshal.GetLastWin32Error. Like Windows' last error it is kept for each
+ * thread: GetPrivateProfileString sets 0 when it finds the key and 2 (ERROR_FILE_NOT_FOUND)
+ * when the file, section or key is missing; WritePrivateProfileString sets it only when it
+ * fails, so a write that succeeds leaves the last error of the call before it.
  */
 #include <ctype.h>
 #include <errno.h>
@@ -13,6 +15,8 @@
 #include <strings.h>
 
 #define ERROR_FILE_NOT_FOUND 2
+
+static __thread int last_error;
 
 /* Where a key stands in the file, or where it would go. */
 struct spot {
@@ -120,12 +124,12 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     buffer[n] = '\0';
     free(text);
     free(file);
-    errno = s.key ? 0 : ERROR_FILE_NOT_FOUND;
+    errno = last_error = s.key ? 0 : ERROR_FILE_NOT_FOUND;
     return (int)n;
 }
 
-long WritePrivateProfileString(const char *section, const char *key, const char *value,
-                               const char *path)
+int WritePrivateProfileString(const char *section, const char *key, const char *value,
+                              const char *path)
 {
     char *file;
     long len;
@@ -142,6 +146,7 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
     }
     f = fopen(file, "wb");
     if (!f) {
+        last_error = errno;
         free(text);
         free(file);
         return 0;
@@ -156,6 +161,6 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
     fclose(f);
     free(text);
     free(file);
-    errno = 0;
+    errno = last_error;
     return 1;
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace NorraDex.Tests
@@ -51,9 +53,23 @@ namespace NorraDex.Tests
             Assert.Equal("keep, 1.0, 3.9", ini.IniReadValue("All_Product", "Product.620"));
             Assert.Equal("1234", ini.IniReadValue("Info_620_10000_1_4865", "Build"));
 
-            new ProdSec("server.ini", 800, 1, 4865).WriteToIni("server.ini");
+            // The read of the missing entry leaves last error 2 behind the writes that succeed, and
+            // a culture with a decimal comma writes the versions as the invariant culture does.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                new ProdSec("server.ini", 800, 1, 4865).WriteToIni("server.ini");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             Assert.Equal("800", ini.IniReadValue("All_Product", "MaxProductID"));
             Assert.Equal("800, 1.0, 3.9", ini.IniReadValue("All_Product", "Product.800"));
+            Assert.Equal("1.0", ini.IniReadValue("Info_800_10000_1_4865", "Min"));
+
+            Assert.Throws<Exception>(() => new IniFile("missing/server.ini").IniWriteValue("All_Product", "MaxProductID", "1"));
         }
     }
 }
