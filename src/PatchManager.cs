@@ -473,9 +473,7 @@ namespace NorraDex
             ClProd.Version = _newVer;
             ClProd.Build = _newBuild;
 
-            // The product section is read with language 1 written as a literal, while the client
-            // section uses CommonData.LANG.
-            ProdSec GauProd = new ProdSec(iniFile, g_auid, 1, CommonData.PLATFORM);
+            ProdSec GauProd = new ProdSec(iniFile, g_auid, CommonData.LANG, CommonData.PLATFORM);
             FileInfo GauInstallInfo = new FileInfo(package.tmpPPackagePath);
 
             string[] GauInstallMeta= GauProd.Path.Split(',');

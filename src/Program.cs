@@ -29,9 +29,9 @@ namespace NorraDex
         {
             // Check ELREDOR version. 
             double elredorVer = CTServerInfoTool.getELREDORVersion();
-            if (elredorVer < 2) 
+            if (elredorVer < CommonData.MIN_SUPPORTED_VERSION) 
             {
-                System.Console.WriteLine("This patch only supports ELREDOR {0} or later.", (2).ToString());
+                System.Console.WriteLine("This patch only supports ELREDOR {0} or later.", CommonData.MIN_SUPPORTED_VERSION);
                 return;
             }
 
@@ -172,14 +172,14 @@ namespace NorraDex
                     status != (int)enm_StorageSyncStatus.Waiting; // Don't check anymore when status is 0
                     status = (int)CTServerInfoTool.getRegValue("ActiveUpdate", "StorageSync", (int)enm_StorageSyncStatus.Waiting) )
                 {
-                    if (count >= 60 * 60 / 5)
+                    if (count >= CommonData.WAIT_TIME_MAX)
                     {
                         System.Console.WriteLine("The sync. time is too long, over write it and re-sync again.");
                         return false;
                     }
                     System.Console.WriteLine("The ActiveUpdate is busy, waiting for sync done...");
                     count++;
-                    System.Threading.Thread.Sleep(5 * 1000); // Sleep 5 secs
+                    System.Threading.Thread.Sleep(CommonData.SLEEP_5_SEC_IN_MS); // Sleep 5 secs
                 }
             }
             return true;
