@@ -182,10 +182,10 @@ namespace NorraDex
 			
             // DBName and DBUsername fall back to defaults. Only the server and password are
             // required.
-            string dbname = getRegValue("DBName", "db_ELREDOR") as string;
+            string dbname = getRegValue("DBName", CommonData.DB_NAME) as string;
 
             // DBUsername
-            string username = getRegValue("DBUsername", "sa") as string;
+            string username = getRegValue("DBUsername", CommonData.DB_USER) as string;
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.DataSource = server;
@@ -253,7 +253,7 @@ namespace NorraDex
             // A missing key gives "", and the path then starts with "..\Addon".
             string auPath = Microsoft.Win32.Registry.GetValue(regPath, key, "") as string;
 
-            string elredorAUPath = getRegValue("ActiveUpdate", "ComponentStore", "") as string;
+            string elredorAUPath = getRegValue(CommonData.REGISTRY_ACTIVE_UPDATE, "ComponentStore", "") as string;
             // The AU path is joined with no separator, so it must end with a backslash.
             string path = string.Format(@"{0}..\Addon\ELREDOR\{1}", auPath, elredorAUPath);
             return path;
@@ -284,11 +284,8 @@ namespace NorraDex
         public static double getIISVersion()
         {
             double WebServerVersion = 0;
-            string regPath = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\W3SVC\\Parameters";
-            string key = "MajorVersion";
-
             // A missing value gives "0". A non-numeric value leaves 0.
-            object version = Microsoft.Win32.Registry.GetValue(regPath, key, "0");
+            object version = Microsoft.Win32.Registry.GetValue(CommonData.REGISTRY_IIS_ROOT, CommonData.REGISTRY_IIS_VERSION, "0");
             if (version != null)
             {
                 double.TryParse(version.ToString(), out WebServerVersion);
@@ -302,7 +299,7 @@ namespace NorraDex
         /// </summary>
         public static double getELREDORVersion()
         {
-            string version = getRegValue("Version", "") as string; //"2.0"
+            string version = getRegValue(CommonData.REGISTRY_VERSION, "") as string; //"2.0"
             if (!string.IsNullOrEmpty(version))
             {
                 // The value must be a plain number such as "2.0". Anything else makes Parse throw.
@@ -317,15 +314,15 @@ namespace NorraDex
             // same key.
             if (IntPtr.Size == 8)
             {
-                return Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\AlmeZo\\ELREDOR", name, defaultValue);
+                return Microsoft.Win32.Registry.GetValue(CommonData.REGISTRY_ROOT_WOW64, name, defaultValue);
             }
             //32 bit
-            return Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\AlmeZo\\ELREDOR", name, defaultValue);
+            return Microsoft.Win32.Registry.GetValue(CommonData.REGISTRY_ROOT, name, defaultValue);
         }
 
         public static object getRegValue(string key, string name, object defaultValue)
         {
-            string section = IntPtr.Size == 8 ? "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\AlmeZo\\ELREDOR" : "HKEY_LOCAL_MACHINE\\SOFTWARE\\AlmeZo\\ELREDOR";
+            string section = IntPtr.Size == 8 ? CommonData.REGISTRY_ROOT_WOW64 : CommonData.REGISTRY_ROOT;
             // An empty key reads the product key itself.
             if (key != string.Empty)
                 section = section + "\\" + key;
@@ -336,16 +333,16 @@ namespace NorraDex
         {
             if (IntPtr.Size == 8)
             {
-                Microsoft.Win32.Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\AlmeZo\\ELREDOR", name, value);
+                Microsoft.Win32.Registry.SetValue(CommonData.REGISTRY_ROOT_WOW64, name, value);
                 return;
             }
             //32 bit
-            Microsoft.Win32.Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\AlmeZo\\ELREDOR", name, value);
+            Microsoft.Win32.Registry.SetValue(CommonData.REGISTRY_ROOT, name, value);
         }
 
         public static void setRegValue(string key, string name, object defaultValue)
         {
-            string section = IntPtr.Size == 8 ? "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\AlmeZo\\ELREDOR" : "HKEY_LOCAL_MACHINE\\SOFTWARE\\AlmeZo\\ELREDOR";
+            string section = IntPtr.Size == 8 ? CommonData.REGISTRY_ROOT_WOW64 : CommonData.REGISTRY_ROOT;
             if (key != string.Empty)
                 section = section + "\\" + key;
             Microsoft.Win32.Registry.SetValue(section, name, defaultValue);

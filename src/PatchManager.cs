@@ -114,10 +114,10 @@ namespace NorraDex
             // it already exists, the patch is treated as already installed.
             string pathBack = Path.Combine(pathOld, String.Format("..\\back_{0}",
                                                                     _patchId));
-            string pathOldServerIni = Path.Combine(pathOld, "server.ini");
-            string pathBackServerIni = Path.Combine(pathBack, "server.ini");
+            string pathOldServerIni = Path.Combine(pathOld, CommonData.SERVER_INI);
+            string pathBackServerIni = Path.Combine(pathBack, CommonData.SERVER_INI);
             string pathTmpServerIni = Path.Combine(pathOld,
-                                            _tmpPrefix + "server.ini");
+                                            _tmpPrefix + CommonData.SERVER_INI);
 
             if (Directory.Exists(pathBack))
             {
@@ -218,9 +218,9 @@ namespace NorraDex
             string pathOld = CTServerInfoTool.getTMSMAUPath();
             string pathBack = Path.Combine(pathOld, String.Format("..\\back_{0}",
                                                                     _patchId));
-            string pathOldServerIni = Path.Combine(pathOld, "server.ini");
+            string pathOldServerIni = Path.Combine(pathOld, CommonData.SERVER_INI);
             string pathTmpServerIni = Path.Combine(pathOld,
-                                                _tmpPrefix + "server.ini");
+                                                _tmpPrefix + CommonData.SERVER_INI);
             try
             {
                 // The database and registry version are written only while handling the
@@ -257,7 +257,7 @@ namespace NorraDex
                         else
                         {
                             CTLog.Log("Update registry");
-                            CTServerInfoTool.setRegValue("ClientVersion",
+                            CTServerInfoTool.setRegValue(CommonData.REGISTRY_CLIENT_VERSION,
                                 string.Format("{0}.{1}", _newVer, _newBuild));
                         }
                     }
@@ -307,7 +307,7 @@ namespace NorraDex
 
             string pathOld = CTServerInfoTool.getTMSMAUPath();
             string pathTmpServerIni = Path.Combine(pathOld,
-                                                _tmpPrefix + "server.ini");
+                                                _tmpPrefix + CommonData.SERVER_INI);
 
             try
             {

@@ -149,7 +149,7 @@ namespace NorraDex
         /// </summary>
         public static bool IsSaasMode()
         {
-            int type = (int)CTServerInfoTool.getRegValue("ServerType", (int)enm_Server_Type.Normal);
+            int type = (int)CTServerInfoTool.getRegValue(CommonData.REGISTRY_SERVER_TYPE, (int)enm_Server_Type.Normal);
             return (type == (int)enm_Server_Type.Azure);
         }
 
@@ -168,9 +168,9 @@ namespace NorraDex
                 int count = 0;
                 // The status is re-read from the registry on every pass because another process
                 // clears it.
-                for (int status = (int)CTServerInfoTool.getRegValue("ActiveUpdate", "StorageSync", (int)enm_StorageSyncStatus.Waiting); // Re-check to get the latest status value
+                for (int status = (int)CTServerInfoTool.getRegValue(CommonData.REGISTRY_ACTIVE_UPDATE, CommonData.REGISTRY_STORAGE_SYNC, (int)enm_StorageSyncStatus.Waiting); // Re-check to get the latest status value
                     status != (int)enm_StorageSyncStatus.Waiting; // Don't check anymore when status is 0
-                    status = (int)CTServerInfoTool.getRegValue("ActiveUpdate", "StorageSync", (int)enm_StorageSyncStatus.Waiting) )
+                    status = (int)CTServerInfoTool.getRegValue(CommonData.REGISTRY_ACTIVE_UPDATE, CommonData.REGISTRY_STORAGE_SYNC, (int)enm_StorageSyncStatus.Waiting) )
                 {
                     if (count >= CommonData.WAIT_TIME_MAX)
                     {
@@ -194,7 +194,7 @@ namespace NorraDex
             if (IsSaasMode())
             {
                 // Sets the flag that the server side picks up to start a sync.
-                CTServerInfoTool.setRegValue("ActiveUpdate", "StorageSync", (int)enm_StorageSyncStatus.NeedToSync);
+                CTServerInfoTool.setRegValue(CommonData.REGISTRY_ACTIVE_UPDATE, CommonData.REGISTRY_STORAGE_SYNC, (int)enm_StorageSyncStatus.NeedToSync);
             }            
         }
     }
