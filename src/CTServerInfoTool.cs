@@ -134,7 +134,7 @@ namespace NorraDex
 					}
 					
 					CTLog.Error(ex.ToString());
-					CTLog.Log("SqlConnection open failed so wait {0} seconds to retry. Retry count={1}", new Object[]{ SQLOPEN_RETRY_SLEEP_IN_MS/1000, retry_cnt });
+					CTLog.Log("SqlConnection open failed so wait {0} seconds to retry. Retry count={1}", SQLOPEN_RETRY_SLEEP_IN_MS/1000, retry_cnt);
 					
 					// Sleep and then retry
 					Thread.Sleep( SQLOPEN_RETRY_SLEEP_IN_MS );
@@ -196,8 +196,7 @@ namespace NorraDex
             // give the same string.
             builder.AsynchronousProcessing = true;
             builder.ConnectTimeout = 15;
-			string strConn = builder.ConnectionString;
-            return strConn;
+            return builder.ConnectionString;
         }
 
         // Permission of client installer
@@ -255,8 +254,7 @@ namespace NorraDex
 
             string elredorAUPath = getRegValue(CommonData.REGISTRY_ACTIVE_UPDATE, "ComponentStore", "") as string;
             // The AU path is joined with no separator, so it must end with a backslash.
-            string path = string.Format(@"{0}..\Addon\ELREDOR\{1}", auPath, elredorAUPath);
-            return path;
+            return string.Format(@"{0}..\Addon\ELREDOR\{1}", auPath, elredorAUPath);
         }
 
         /// <summary>

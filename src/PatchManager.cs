@@ -48,9 +48,9 @@ namespace NorraDex
             // info.ini is read from the tool's home directory, not from the current directory.
             IniFile ini = new IniFile(String.Format("{0}\\info.ini", CTServerInfoTool.GetHomeDir()));
 
-            _newVer = (string)ini.IniReadValue("Client_Package", "Version");
-            _newBuild = (string)ini.IniReadValue("Client_Package", "Build");
-            _patchId = (string)ini.IniReadValue("Patch_Info", "ID");
+            _newVer = ini.IniReadValue("Client_Package", "Version");
+            _newBuild = ini.IniReadValue("Client_Package", "Build");
+            _patchId = ini.IniReadValue("Patch_Info", "ID");
 
             // Version, build and patch ID are all required. The patch ID names the backup folder,
             // so an empty ID would make every patch share one folder.
@@ -73,12 +73,12 @@ namespace NorraDex
                 if (i > 0)
                     pathKey += i.ToString();
 
-                Object v = ini.IniReadValue("Client_Package", pathKey);
-                if (!((string)v).Equals(string.Empty))
+                string v = ini.IniReadValue("Client_Package", pathKey);
+                if (!v.Equals(string.Empty))
                 {
                     // support for different building directory
                     string absPathPackage = Path.Combine(CTServerInfoTool.GetHomeDir(),
-                                                            (string)v);
+                                                            v);
 
                     // A missing file is logged and skipped. Setup fails only when none of the
                     // listed files exists.
@@ -399,7 +399,7 @@ namespace NorraDex
 
                         if (ret == 0)
                         {
-                            throw new Exception("update database fail");;
+                            throw new Exception("update database fail");
                         }
 
                     }
@@ -411,11 +411,9 @@ namespace NorraDex
                 // Removes the last ';'-separated entry. Example: "A;B" becomes "A", and a single
                 // entry "A" becomes "". The removed value is never compared with
                 // patchBackUpFolder.
-                string last = pathPatchList;
-                int index = last.LastIndexOf(";");
+                int index = pathPatchList.LastIndexOf(";");
                 if (index > 0)
                 {
-                    last = pathPatchList.Substring(index + 1);
                     pathPatchList = pathPatchList.Substring(0, index);
                 }
                 else

@@ -78,13 +78,12 @@ namespace NorraDex
             //
 
             _Section = string.Format("Info_{0}_{3:#00000}_{1}_{2}", inAUID, inLanguage, inPlatform, ver * 10000);
-            string section = _Section;
-            Version = ini.IniReadValue(section, "Version", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
-            Build = ini.IniReadValue(section, "Build", "");
-            Path = ini.IniReadValue(section, "Path", "");
-            Max = ini.IniReadValue(section, "Max", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", max));
+            Version = ini.IniReadValue(_Section, "Version", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
+            Build = ini.IniReadValue(_Section, "Build", "");
+            Path = ini.IniReadValue(_Section, "Path", "");
+            Max = ini.IniReadValue(_Section, "Max", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", max));
             // Min defaults to the base version rather than the max.
-            Min = ini.IniReadValue(section, "Min", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
+            Min = ini.IniReadValue(_Section, "Min", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#0.0}", ver));
         }
 
         /// <summary>
@@ -131,15 +130,14 @@ namespace NorraDex
         /// <param name="strIniPath">the ini file path</param>
         public void WriteToIni(string strIniPath)
         {
-            string section = _Section;
             IniFile ini = new IniFile(strIniPath);
 
             // [Info_%d_%.5d_%d_%d]
-            ini.IniWriteValue(section, "Version", Version);
-            ini.IniWriteValue(section, "Build", Build);
-            ini.IniWriteValue(section, "Path", Path);
-            ini.IniWriteValue(section, "Max", Max);
-            ini.IniWriteValue(section, "Min", Min);
+            ini.IniWriteValue(_Section, "Version", Version);
+            ini.IniWriteValue(_Section, "Build", Build);
+            ini.IniWriteValue(_Section, "Path", Path);
+            ini.IniWriteValue(_Section, "Max", Max);
+            ini.IniWriteValue(_Section, "Min", Min);
 
             // [All_Product]
             // Product.%d = %s,

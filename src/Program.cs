@@ -69,7 +69,7 @@ namespace NorraDex
                 }
                 catch (System.Exception ex)
                 {
-                    CTLog.Error("Error: {0}", new object[] { ex.ToString() });
+                    CTLog.Error("Error: {0}", ex.ToString());
                     System.Console.WriteLine("Error: {0}", ex.Message);
                     pm.cleanup();
                 }
@@ -101,7 +101,7 @@ namespace NorraDex
                 }
                 catch (System.Exception ex)
                 {
-                    CTLog.Error("Error: {0}", new object[] { ex.ToString() });
+                    CTLog.Error("Error: {0}", ex.ToString());
                     System.Console.WriteLine("Error: {0}", ex.Message);
                     pm.cleanup();
                 }
@@ -129,7 +129,7 @@ namespace NorraDex
                 }
                 catch (System.Exception ex)
                 {
-                    CTLog.Error("Error: {0}", new object[] { ex.ToString() });
+                    CTLog.Error("Error: {0}", ex.ToString());
                     System.Console.WriteLine("Error: {0}", ex.Message);
                 }
             }
