@@ -350,7 +350,7 @@ namespace NorraDex
             }
             string pathOld = CTServerInfoTool.getTMSMAUPath();
             string pathOldServerIni = Path.Combine(pathOld, CommonData.SERVER_INI);
-            string pathBackServeIni = Path.Combine(patchBackUpFolder,CommonData.SERVER_INI);
+            string pathBackServerIni = Path.Combine(patchBackUpFolder,CommonData.SERVER_INI);
             
             try
             {
@@ -371,30 +371,29 @@ namespace NorraDex
 
                     if (fileName.Equals(CommonData.INSTALLER_MPKG))
                     {
-                        // The variable names are swapped against the IDs they load. Each section
-                        // is still read from the backup server.ini and written to the live one
-                        // under its own ID, so the result is the same.
-                        ProdSec c_prod = new ProdSec(pathBackServeIni,
+                        // Each section is read from the backup server.ini and written to the live
+                        // one under its own ID.
+                        ProdSec g_prod = new ProdSec(pathBackServerIni,
                             CommonData.MPKG_G_AUID, CommonData.LANG, CommonData.PLATFORM);
-                        ProdSec g_prod = new ProdSec(pathBackServeIni,
+                        ProdSec c_prod = new ProdSec(pathBackServerIni,
                             CommonData.MPKG_C_AUID, CommonData.LANG, CommonData.PLATFORM);
 
-                        g_prod.WriteToIni(pathOldServerIni);
                         c_prod.WriteToIni(pathOldServerIni);
+                        g_prod.WriteToIni(pathOldServerIni);
                     }
                     else if (fileName.Equals(CommonData.INSTALLER_PKG))
                     {
-                        ProdSec c_prod = new ProdSec(pathBackServeIni,
+                        ProdSec g_prod = new ProdSec(pathBackServerIni,
                             CommonData.PKG_G_AUID, CommonData.LANG, CommonData.PLATFORM);
-                        ProdSec g_prod = new ProdSec(pathBackServeIni,
+                        ProdSec c_prod = new ProdSec(pathBackServerIni,
                             CommonData.PKG_C_AUID, CommonData.LANG, CommonData.PLATFORM);
 
-                        g_prod.WriteToIni(pathOldServerIni);
                         c_prod.WriteToIni(pathOldServerIni);
+                        g_prod.WriteToIni(pathOldServerIni);
                         CTLog.Log("Update database");
                         // The restored version is read from the backup server.ini, not from the
                         // registry. The ClientVersion registry value is not reset here.
-                        string version = CTServerInfoTool.getClientVersion(pathBackServeIni, CommonData.PKG_G_AUID);
+                        string version = CTServerInfoTool.getClientVersion(pathBackServerIni, CommonData.PKG_G_AUID);
                         int ret = CTServerInfoTool.writeClientVersionToDB(version);
 
                         if (ret == 0)
